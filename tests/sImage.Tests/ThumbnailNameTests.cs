@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.IO;
 using System.Reflection;
 using sImage.Save;
@@ -17,6 +18,11 @@ namespace sImage.Tests
             return creator;
         }
 
+        private static string DocsFolder()
+        {
+            return Directory.CreateDirectory(Path.Combine(Fixtures.NewFolder(), "sImage Docs")).FullName;
+        }
+
         [Fact]
         public void NamesMoveIntoThumbnailFolderAndCarrySizeOrPages()
         {
@@ -33,8 +39,7 @@ namespace sImage.Tests
         [Fact]
         public void OriginalNameIsFoundOnlyForAnExistingSource()
         {
-            string docs = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "sImage Docs");
-            Directory.CreateDirectory(docs);
+            string docs = DocsFolder();
             string source = Path.Combine(docs, "scan.png");
             File.WriteAllText(source, "");
             var creator = CreatorFor(800, 600);
@@ -43,6 +48,21 @@ namespace sImage.Tests
             Assert.Equal(source, creator.getOriginalFileNameFromThumbNail(thumbnail));
             Assert.Equal("", creator.getOriginalFileNameFromThumbNail(thumbnail.Replace("scan_", "gone_")));
             Assert.Equal("", creator.getOriginalFileNameFromThumbNail(Path.Combine(docs, "scan_800%600_png.jpeg")));
+        }
+
+        [Fact]
+        public void TiffNamesCarrySizeOrPageCountAndMapBack()
+        {
+            string docs = DocsFolder();
+            string thumbnails = docs.Replace("sImage Docs", "sImage Docs Thumbnail");
+            string single = Fixtures.Tiff(Path.Combine(docs, "one.tif"), new Size(800, 600));
+            string multi = Fixtures.Tiff(Path.Combine(docs, "pages.tif"), new Size(800, 600), new Size(30, 40), new Size(50, 60));
+            var creator = CreatorFor(800, 600);
+
+            Assert.Equal(Path.Combine(thumbnails, "one_800%600_tif_small.jpeg"), creator.CreateThumbNailFileName(single, 1));
+            string multiName = creator.CreateThumbNailFileName(multi, 1);
+            Assert.Equal(Path.Combine(thumbnails, "pages_snd$MultiTIFF2JPEG%3_tif_small.jpeg"), multiName);
+            Assert.Equal(multi, creator.getOriginalFileNameFromThumbNail(multiName));
         }
     }
 }
