@@ -175,9 +175,11 @@ namespace sImage.Save
 
                 using (System.IO.FileStream fs = System.IO.File.Open(imgPath, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
-                    System.Drawing.Image tif = System.Drawing.Image.FromStream(fs);
-                    System.Drawing.Imaging.FrameDimension oDimension = new System.Drawing.Imaging.FrameDimension(tif.FrameDimensionsList[0]);
-                    pageCount = tif.GetFrameCount(oDimension);
+                    using (System.Drawing.Image tif = System.Drawing.Image.FromStream(fs))
+                    {
+                        System.Drawing.Imaging.FrameDimension oDimension = new System.Drawing.Imaging.FrameDimension(tif.FrameDimensionsList[0]);
+                        pageCount = tif.GetFrameCount(oDimension);
+                    }
                 }
 
                 return pageCount;
@@ -207,16 +209,16 @@ namespace sImage.Save
 
                     strippedName = strippedName.Substring(0, i);
                     // Drops the last "_" segment, i.e. the size or page-count field. For a PDF,
-                    // the marker remains in the returned name.
+                    // the marker remains here and is stripped below.
                     strippedName = strippedName.Substring(0, strippedName.LastIndexOf("_"));
 
                     originalFileName = string.Format("{0}.{1}", strippedName, extension);
 
-                    // Only the existence test uses the name without the PDF marker. The returned
-                    // name keeps the marker.
-                    var isExist = File.Exists(originalFileName.Contains("_snd$PDF2JPEG")
+                    // A PDF's source name lacks the PDF marker.
+                    originalFileName = originalFileName.Contains("_snd$PDF2JPEG")
                                                   ? getOriginalPDFName(originalFileName)
-                                                  : originalFileName);
+                                                  : originalFileName;
+                    var isExist = File.Exists(originalFileName);
 
                     if (!isExist)
                     {

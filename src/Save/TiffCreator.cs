@@ -91,26 +91,30 @@ namespace sImage.Save
             encoderParams = new EncoderParameters(2);
             encoderParams.Param[0] = new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
             encoderParams.Param[1] = new EncoderParameter(Encoder.Quality, ENCODING_SCHEME);
+            EncoderParameters flushParams = new EncoderParameters(1);
+            flushParams.Param[0] = new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.Flush);
 
             // The stream must stay open while frames are selected and saved, because GDI+ reads
             // the image lazily from it.
-            FileStream fsSource = new System.IO.FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            Image image = Image.FromStream(fsSource);
-            FrameDimension frameDimension = new FrameDimension(image.FrameDimensionsList[0]);
-
-            for (int i = 0; i < this.Pages.Length; i++)
+            using (FileStream fsSource = new System.IO.FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (Image image = Image.FromStream(fsSource))
             {
-                if (this.Pages.Length >= i + 1)
+                FrameDimension frameDimension = new FrameDimension(image.FrameDimensionsList[0]);
+
+                for (int i = 0; i < this.Pages.Length; i++)
                 {
-                    image.SelectActiveFrame(frameDimension, this.Pages[i]);
-                    string splittedFileName = GetRandomTiffFileName();
-                    splittedFileNames.Add(splittedFileName);
-                    image.Save(splittedFileName, _codecInfo, encoderParams);
-
+                    if (this.Pages.Length >= i + 1)
+                    {
+                        image.SelectActiveFrame(frameDimension, this.Pages[i]);
+                        string splittedFileName = GetRandomTiffFileName();
+                        splittedFileNames.Add(splittedFileName);
+                        image.Save(splittedFileName, _codecInfo, encoderParams);
+                        image.SaveAdd(flushParams);
+                    }
                 }
-            }
 
-            fsSource.Close();
+                fsSource.Close();
+            }
 
             return splittedFileNames;
         }
@@ -162,6 +166,7 @@ namespace sImage.Save
                 MergeTiffToTiff(tiffRandomFiles, mergeRandomFileName);
 
                 CopyRandomFileToActualPath(mergeRandomFileName);
+                File.Delete(mergeRandomFileName);
             }
             else if (pngBmpJpgRandomFileName.Length > 0)
             {
@@ -171,6 +176,12 @@ namespace sImage.Save
             {
                 CopyRandomFileToActualPath(tiffRandomFileName);
             }
+
+            // The temp files go; a single TIFF is the caller's own file.
+            if (pngBmpJpgRandomFileName.Length > 0)
+                File.Delete(pngBmpJpgRandomFileName);
+            if (tiffFiles.Count > 1)
+                File.Delete(tiffRandomFileName);
         }
         /// <summary>
         /// The extension test ignores case. A name matching neither list is dropped.
@@ -254,8 +265,8 @@ namespace sImage.Save
             return true;
         }
         /// <summary>
-        /// All source files are appended into one output file. Resetting _newdocument makes the
-        /// first page start a new file.
+        /// All source files are appended into one output file, which is flushed and closed at the
+        /// end. Resetting _newdocument makes the first page start a new file.
         /// </summary>
         private bool MergeTiffToTiff(List<string> sourceFiles, string randTiffFileName)
         {
@@ -267,15 +278,25 @@ namespace sImage.Save
                 using (FileStream fs = File.Open(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     {
-                        // Neither the image nor _document is disposed here, because _document must
-                        // keep the first image alive for the later SaveAdd calls.
+                        // The image that became _document is not disposed here, because it must
+                        // stay alive for the later SaveAdd calls.
                         Image tif = Image.FromStream(fs);
                         _frameDimension = GetFrameDimension(tif);
                         int pgCount = GetPageCount(tif);
                         SetSelectedPages(pgCount);
                         AddDocument(tif);
+                        if (tif != _document)
+                            tif.Dispose();
                     }
                 }
+            }
+
+            if (_document != null)
+            {
+                _encoderParams.Param[0] = new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.Flush);
+                _document.SaveAdd(_encoderParams);
+                _document.Dispose();
+                _document = null;
             }
 
             return true;

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 
 namespace sImage.Tests
 {
@@ -52,6 +53,23 @@ namespace sImage.Tests
                 }
             }
             return sizes;
+        }
+
+        [DllImport("libc")]
+        private static extern int readlink(string path, byte[] buffer, int size);
+
+        // The files that this process holds open, read from /proc/self/fd (Linux).
+        public static List<string> OpenFiles()
+        {
+            var files = new List<string>();
+            foreach (string fd in Directory.GetFiles("/proc/self/fd"))
+            {
+                var buffer = new byte[4096];
+                int length = readlink(fd, buffer, buffer.Length);
+                if (length > 0)
+                    files.Add(System.Text.Encoding.UTF8.GetString(buffer, 0, length));
+            }
+            return files;
         }
 
         private static Bitmap Draw(int width, int height)

@@ -48,6 +48,11 @@ namespace sImage.Tests
             Assert.Equal(source, creator.getOriginalFileNameFromThumbNail(thumbnail));
             Assert.Equal("", creator.getOriginalFileNameFromThumbNail(thumbnail.Replace("scan_", "gone_")));
             Assert.Equal("", creator.getOriginalFileNameFromThumbNail(Path.Combine(docs, "scan_800%600_png.jpeg")));
+
+            string pdf = Path.Combine(docs, "doc.pdf");
+            File.WriteAllText(pdf, "");
+            Assert.Equal(pdf, creator.getOriginalFileNameFromThumbNail(creator.CreateThumbNailFileName(pdf, 1)));
+            Assert.Equal(pdf, creator.getOriginalFileNameFromThumbNail(creator.CreateThumbNailFileName(pdf, 3)));
         }
 
         [Fact]

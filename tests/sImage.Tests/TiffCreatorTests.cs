@@ -30,6 +30,7 @@ namespace sImage.Tests
 
             Assert.Equal(new[] { new Size(30, 40), new Size(50, 60), new Size(90, 100), new Size(10, 20), new Size(70, 80), new Size(110, 120) },
                 Fixtures.PageSizes(target));
+            Assert.DoesNotContain(Fixtures.OpenFiles(), file => file.EndsWith(".tif") && Path.GetDirectoryName(file) + "/" == Path.GetTempPath());
         }
 
         [Fact]
@@ -66,6 +67,10 @@ namespace sImage.Tests
 
             Assert.Equal(3, pages);
             Assert.Equal(sizes.Select(size => new List<Size> { size }), parts.Select(Fixtures.PageSizes));
+            Assert.Empty(Fixtures.OpenFiles().Intersect(parts.Select(Path.GetFullPath)));
+
+            Assert.ThrowsAny<System.Exception>(() => creator.SplitTiff(source, pages + 1));
+            Assert.DoesNotContain(source, Fixtures.OpenFiles());
         }
     }
 }
