@@ -112,8 +112,6 @@ namespace sImage.Save
                         image.SaveAdd(flushParams);
                     }
                 }
-
-                fsSource.Close();
             }
 
             return splittedFileNames;
