@@ -33,16 +33,14 @@ namespace sImage
 
         private App()
         {
-            string cultureInfo = CultureInfo.CurrentCulture.Name;
-            Thread.CurrentThread.CurrentUICulture = new CultureInfo(cultureInfo);
+            string cultureName = CultureInfo.CurrentCulture.Name;
+            Thread.CurrentThread.CurrentUICulture = new CultureInfo(cultureName);
         }
 
         /// <summary>
         /// Application Entry Point.
         /// </summary>
         [STAThread]
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
         public static void Main()
         {
             var splash = new SplashScreen("images/splash.png");
@@ -53,11 +51,9 @@ namespace sImage
             app.Run();
         }
 
-        [System.Diagnostics.DebuggerNonUserCode]
-        [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
         public void InitializeComponent()
         {
-            this.StartupUri = new System.Uri("MainWindow.xaml", System.UriKind.Relative);
+            this.StartupUri = new Uri("MainWindow.xaml", UriKind.Relative);
         }
 
         #endregion
