@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.IO;
 using System.Windows.Media.Imaging;
-using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Imaging;
 
@@ -49,18 +48,18 @@ namespace sImage.Save
                     // Keeps the aspect ratio at a width of 75, e.g. a 1200x1600 source gives a
                     // height of 100. A source that is 0 pixels wide would throw here.
                     bitmapImage.DecodePixelHeight = (_canvasHeight * 75) / _canvasWidth;
-                    bitmapImage.UriSource = new Uri(sourceFileName.ToString());
+                    bitmapImage.UriSource = new Uri(sourceFileName);
                     bitmapImage.EndInit();
 
                     // The JPEG encoder takes the first frame only, so a multi-page source yields a
                     // preview of its first page.
-                    dynamic thumbnailerImg = new JpegBitmapEncoder();
+                    JpegBitmapEncoder encoder = new JpegBitmapEncoder();
 
-                    thumbnailerImg.Frames.Add(BitmapFrame.Create(bitmapImage));
+                    encoder.Frames.Add(BitmapFrame.Create(bitmapImage));
 
                     using (FileStream stream = File.Create(thumbnailFileName))
                     {
-                        thumbnailerImg.Save(stream);
+                        encoder.Save(stream);
                     }
                 }
             }
@@ -72,15 +71,15 @@ namespace sImage.Save
             public void getImageWidthAndHeight(string filename)
             {
                 //Read the file in.
-                using (FileStream imageStream = File.OpenRead(filename.ToString()))
+                using (FileStream imageStream = File.OpenRead(filename))
                 {
                     //Create an image from the stream.
-                    BitmapImage Image = new BitmapImage();
-                    Image.BeginInit();
-                    Image.StreamSource = imageStream;
-                    Image.EndInit();
-                    _canvasWidth = Image.PixelWidth;
-                    _canvasHeight = Image.PixelHeight;
+                    BitmapImage bitmapImage = new BitmapImage();
+                    bitmapImage.BeginInit();
+                    bitmapImage.StreamSource = imageStream;
+                    bitmapImage.EndInit();
+                    _canvasWidth = bitmapImage.PixelWidth;
+                    _canvasHeight = bitmapImage.PixelHeight;
                 }
             }
 
@@ -173,12 +172,12 @@ namespace sImage.Save
                 imgPath = imgPath.Replace("sImage Docs Thumbnail", "sImage Docs");
                 int pageCount = 0;
 
-                using (System.IO.FileStream fs = System.IO.File.Open(imgPath, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+                using (FileStream fs = File.Open(imgPath, FileMode.Open, FileAccess.Read))
                 {
-                    using (System.Drawing.Image tif = System.Drawing.Image.FromStream(fs))
+                    using (Image tif = Image.FromStream(fs))
                     {
-                        System.Drawing.Imaging.FrameDimension oDimension = new System.Drawing.Imaging.FrameDimension(tif.FrameDimensionsList[0]);
-                        pageCount = tif.GetFrameCount(oDimension);
+                        FrameDimension frameDimension = new FrameDimension(tif.FrameDimensionsList[0]);
+                        pageCount = tif.GetFrameCount(frameDimension);
                     }
                 }
 
@@ -218,9 +217,7 @@ namespace sImage.Save
                     originalFileName = originalFileName.Contains("_snd$PDF2JPEG")
                                                   ? getOriginalPDFName(originalFileName)
                                                   : originalFileName;
-                    var isExist = File.Exists(originalFileName);
-
-                    if (!isExist)
+                    if (!File.Exists(originalFileName))
                     {
                         originalFileName = string.Empty;
                     }
