@@ -49,7 +49,7 @@ namespace sImage.Save
             List<string> pngBmpJpgFiles = new List<string>();
             List<string> tiffFiles = new List<string>();
 
-            //Set list wrt file exntension
+            //Set list wrt file extension
             SetListWrtFileExtension(fileNames, pngBmpJpgFiles, tiffFiles);
 
             //Create the desired tiff file based on file type
@@ -87,8 +87,7 @@ namespace sImage.Save
             
             List<string> splittedFileNames = new List<string>();
 
-            EncoderParameters encoderParams;
-            encoderParams = new EncoderParameters(2);
+            EncoderParameters encoderParams = new EncoderParameters(2);
             encoderParams.Param[0] = new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
             encoderParams.Param[1] = new EncoderParameter(Encoder.Quality, ENCODING_SCHEME);
             EncoderParameters flushParams = new EncoderParameters(1);
@@ -96,7 +95,7 @@ namespace sImage.Save
 
             // The stream must stay open while frames are selected and saved, because GDI+ reads
             // the image lazily from it.
-            using (FileStream fsSource = new System.IO.FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (FileStream fsSource = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (Image image = Image.FromStream(fsSource))
             {
                 FrameDimension frameDimension = new FrameDimension(image.FrameDimensionsList[0]);
@@ -207,8 +206,7 @@ namespace sImage.Save
         /// </summary>
         private bool ConvertPngBmpJpgToTiff(string[] fileNames, string randTiffFileName)
         {
-            EncoderParameters encoderParams;
-            encoderParams = new EncoderParameters(1);
+            EncoderParameters encoderParams = new EncoderParameters(1);
 
             _randomFileName = randTiffFileName;
 
@@ -275,17 +273,15 @@ namespace sImage.Save
             {
                 using (FileStream fs = File.Open(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
-                    {
-                        // The image that became _document is not disposed here, because it must
-                        // stay alive for the later SaveAdd calls.
-                        Image tif = Image.FromStream(fs);
-                        _frameDimension = GetFrameDimension(tif);
-                        int pgCount = GetPageCount(tif);
-                        SetSelectedPages(pgCount);
-                        AddDocument(tif);
-                        if (tif != _document)
-                            tif.Dispose();
-                    }
+                    // The image that became _document is not disposed here, because it must
+                    // stay alive for the later SaveAdd calls.
+                    Image tif = Image.FromStream(fs);
+                    _frameDimension = GetFrameDimension(tif);
+                    int pgCount = GetPageCount(tif);
+                    SetSelectedPages(pgCount);
+                    AddDocument(tif);
+                    if (tif != _document)
+                        tif.Dispose();
                 }
             }
 
@@ -307,11 +303,9 @@ namespace sImage.Save
         private string GetRandomTiffFileName()
         {
             // GetTempPath already ends in a separator, so the path contains a doubled separator.
-            string randomFileName = System.IO.Path.GetTempPath() +
-                                System.IO.Path.DirectorySeparatorChar +
-                                System.IO.Path.GetRandomFileName() + ".tif";
-
-            return randomFileName;
+            return Path.GetTempPath() +
+                   Path.DirectorySeparatorChar +
+                   Path.GetRandomFileName() + ".tif";
         }      
         private void SetSelectedPages(int numberOfPages)
         {
@@ -319,8 +313,7 @@ namespace sImage.Save
         }
         private int GetPageCount(Image tiff)
         {
-            int pageCount = tiff.GetFrameCount(_frameDimension);
-            return pageCount;
+            return tiff.GetFrameCount(_frameDimension);
         }
         private FrameDimension GetFrameDimension(Image tiff)
         {
